@@ -1,0 +1,20 @@
+#pragma warning disable RedundantUsingDirective
+using System.ComponentModel;
+using System.Diagnostics;
+using System.CodeDom.Compiler;
+using System.Runtime.CompilerServices;
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using Microsoft.VisualBasic.Devices;
+
+namespace sqlexp.My
+{
+    [EditorBrowsable(EditorBrowsableState.Never)]
+    [GeneratedCode("MyTemplate", "8.0.0.0")]
+    internal class MyComputer : Computer
+    {
+        [DebuggerHidden()]
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        public MyComputer() { }
+    }
+}
