@@ -311,6 +311,16 @@ namespace sqlexp
             return Run;
         }
 	
+        //CSV項目変換 (引用符は二重にし、囲まない項目もカンマ・引用符・改行を含めば囲む)
+        private static string CsvField(string s, bool enclose)
+        {
+            if (enclose || s.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
+            {
+                return "\"" + s.Replace("\"", "\"\"") + "\"";
+            }
+            return s;
+        }
+
         //ヘルプ表示
         private void ShowHelp()
         {
@@ -381,7 +391,7 @@ namespace sqlexp
                             str.Append(",");
                         }
                         //区切り文字を挿入
-                        str.Append("\"" + objDB.DataTable().Columns[I].ColumnName + "\"");
+                        str.Append(CsvField(objDB.DataTable().Columns[I].ColumnName, true));
                     }
                     tw.WriteLine(str.ToString());
                 }
@@ -408,22 +418,22 @@ namespace sqlexp
                         if (objArg.Enclose() == 0)
                         {
                             //その他の文字列をフォーマット変換
-                            str.Append(dr[I] + "");
+                            str.Append(CsvField(dr[I] + "", false));
                         }
                         else if (objArg.Enclose() == 2)
                         {
                             //常に文字列をフォーマット変換
-                            str.Append("\"" + dr[I] + "\"");
+                            str.Append(CsvField(dr[I] + "", true));
                         }
                         else if (Operators.CompareString(objDB.DataTable().Columns[I].DataType.ToString(), "System.String", false) == 0)
                         {
                             //文字列をフォーマット変換
-                            str.Append("\"" + dr[I] + "\"");
+                            str.Append(CsvField(dr[I] + "", true));
                         }
                         else
                         {
                             //その他をフォーマット変換
-                            str.Append(dr[I] + "");
+                            str.Append(CsvField(dr[I] + "", false));
                         }
                     }
                     tw.WriteLine(str.ToString());

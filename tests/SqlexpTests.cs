@@ -23,7 +23,7 @@ namespace sqlexp.Tests
                 con.Open();
                 new SqliteCommand("CREATE TABLE items (id INTEGER, name TEXT, price REAL)", con).ExecuteNonQuery();
                 var insert = new SqliteCommand("INSERT INTO items VALUES (@id, @name, @price)", con);
-                foreach (var row in new[] { new object[] { 1, "日本語", 2.5 }, new object[] { 2, "a,b", DBNull.Value } })
+                foreach (var row in new[] { new object[] { 1, "日本語", 2.5 }, new object[] { 2, "a,\"b\"", DBNull.Value } })
                 {
                     insert.Parameters.Clear();
                     insert.Parameters.AddWithValue("@id", row[0]);
@@ -80,7 +80,7 @@ namespace sqlexp.Tests
             var (code, lines) = Run("-d", db, "-q", "items", "-h", "-c");
             Assert.Equal(0, code);
             Assert.Equal(4, lines.Length);
-            Assert.Equal(new[] { "\"id\",\"name\",\"price\"", "1,\"日本語\",2.5", "2,\"a,b\"," }, lines.Take(3));
+            Assert.Equal(new[] { "\"id\",\"name\",\"price\"", "1,\"日本語\",2.5", "2,\"a,\"\"b\"\"\"," }, lines.Take(3));
             Assert.StartsWith("2 件のエクスポートが完了しました。 ", lines[3]);
         }
 
@@ -101,7 +101,7 @@ namespace sqlexp.Tests
             Assert.Equal(0, code);
             Assert.Single(lines);
             Assert.StartsWith("2 件のエクスポートが完了しました。", lines[0]);
-            Assert.Equal(new[] { "1,日本語,2.5", "2,a,b," }, File.ReadAllLines(path, Encoding.GetEncoding("Shift_JIS")));
+            Assert.Equal(new[] { "1,日本語,2.5", "2,\"a,\"\"b\"\"\"," }, File.ReadAllLines(path, Encoding.GetEncoding("Shift_JIS")));
         }
 
         [Fact]
