@@ -93,10 +93,7 @@ namespace sqlexp
                     string O = args[I];
                     if (Operators.CompareString(O, "-S", false) == 0)
                     {
-                        // Each value option reads the next argument without skipping it, so the
-                        // value is also tested as an option on the following pass; a value spelled
-                        // like a flag, such as "-h", would also set that flag.
-                        strDbServer = args[I + 1];
+                        strDbServer = args[++I];
                     }
                     else if (Operators.CompareString(O, "-E", false) == 0)
                     {
@@ -104,23 +101,23 @@ namespace sqlexp
                     }
                     else if (Operators.CompareString(O, "-U", false) == 0)
                     {
-                        strDbUserName = args[I + 1];
+                        strDbUserName = args[++I];
                     }
                     else if (Operators.CompareString(O, "-P", false) == 0)
                     {
-                        strDbPassword = args[I + 1];
+                        strDbPassword = args[++I];
                     }
                     else if (Operators.CompareString(O, "-d", false) == 0)
                     {
-                        strDbName = args[I + 1];
+                        strDbName = args[++I];
                     }
                     else if (Operators.CompareString(O, "-o", false) == 0)
                     {
-                        strFileName = args[I + 1];
+                        strFileName = args[++I];
                     }
                     else if (Operators.CompareString(O, "-q", false) == 0)
                     {
-                        strQuery = args[I + 1];
+                        strQuery = args[++I];
                     }
                     else if (Operators.CompareString(O, "-h", false) == 0)
                     {
@@ -460,7 +457,7 @@ namespace sqlexp
             {
                 ProjectData.SetProjectError(ex);	
                 // Err().Number 9 is the VB "subscript out of range" code; an option given last
-                // with no value (args[I + 1] past the end) lands here and is reported as a missing
+                // with no value (args[++I] past the end) lands here and is reported as a missing
                 // or bad parameter rather than the raw message.
                 if (Information.Err().Number == 9)
                 {
