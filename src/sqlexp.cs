@@ -470,6 +470,9 @@ namespace sqlexp
                 // Any failure makes Main return 1; success keeps the 0 set in the constructor.
                 m_ErrCode = 1;
                 ProjectData.ClearProjectError();
+
+                //出力ファイルのクローズ
+                tw.Close();
             }			
         }
 	
