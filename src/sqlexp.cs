@@ -190,32 +190,27 @@ namespace sqlexp
 		
             public string ConnectionString()
             {
-                string ConnectionString = strDbCnn;
-                return ConnectionString;
+                return strDbCnn;
             }
 		
             public string OutFileName()
             {
-                string OutFileName = strFileName;
-                return OutFileName;
+                return strFileName;
             }
 		
             public string Query()
             {
-                string Query = strSql;
-                return Query;
+                return strSql;
             }
 		
             public bool ShowHeader()
             {
-                bool ShowHeader = blnShowHeader;
-                return ShowHeader;
+                return blnShowHeader;
             }
 		
             public int Enclose()
             {
-                int Enclose = intEnc;
-                return Enclose;
+                return intEnc;
             }
         }
 	
@@ -241,8 +236,7 @@ namespace sqlexp
 		
             public DataTable DataTable()
             {
-                DataTable DataTable = dtTable;
-                return DataTable;
+                return dtTable;
             }
 		
             //OLE-SQLServer データベースOPEN-セッション＆クエリ実行
