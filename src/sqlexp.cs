@@ -354,7 +354,7 @@ namespace sqlexp
             try
             {
                 //実行開始時間
-                startTime = int.Parse(Environment.TickCount.ToString());
+                startTime = Environment.TickCount;
 			
                 //引数のセットアップ
                 objArg.Init(args);
@@ -442,7 +442,7 @@ namespace sqlexp
                 objDB.DbClose();
 
                 //実行時間表示
-                startTime = int.Parse(Environment.TickCount - startTime + "");
+                startTime = Environment.TickCount - startTime;
                 // count is formatted with no decimals and group separators, e.g. 12345 rows print
                 // as "12,345".
                 Console.WriteLine(Strings.FormatNumber(count, 0) + " 件のエクスポートが完了しました。 (処理時間:{0}ミリ秒)", startTime);
