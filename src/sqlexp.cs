@@ -340,7 +340,6 @@ namespace sqlexp
         {
             Argument objArg;
             Database objDB;
-            DataRow dr;
             int count = 0;
             int I = 0;
             StringBuilder str = new StringBuilder();
@@ -368,8 +367,7 @@ namespace sqlexp
                 //CSVヘッダの処理
                 if (objArg.ShowHeader())
                 {
-                    var loopTo = objDB.DataTable().Columns.Count - 1;
-                    for (I = 0; I <= loopTo; I++)
+                    for (I = 0; I <= objDB.DataTable().Columns.Count - 1; I++)
                     {
                         if (I == 0)
                         {
@@ -388,12 +386,9 @@ namespace sqlexp
                 }
 			
                 //CSV内容の処理
-                var loopTo1 = objDB.DataTable().Rows.GetEnumerator();
-                while (loopTo1.MoveNext())
+                foreach (DataRow dr in objDB.DataTable().Rows)
                 {
-                    dr = (DataRow)loopTo1.Current;
-                    var loopTo2 = objDB.DataTable().Columns.Count - 1;
-                    for (I = 0; I <= loopTo2; I++)
+                    for (I = 0; I <= objDB.DataTable().Columns.Count - 1; I++)
                     {
                         if (I == 0)
                         {
@@ -429,10 +424,6 @@ namespace sqlexp
                     }
                     tw.WriteLine(str.ToString());
                     count++;
-                }
-                if (loopTo1 is IDisposable)
-                {
-                    (loopTo1 as IDisposable).Dispose();
                 }
 
                 //出力ファイルのクローズ
