@@ -12,18 +12,18 @@ namespace sqlexp
     {
         public int m_ErrCode;
         /// <summary>
-        /// Writes to a Shift_JIS file when a path was given and to the console otherwise; flag
+        /// Writes to a Shift_JIS file when a path was given and to the console otherwise; toFile
         /// records which one applies so Close is a no-op for the console.
         /// </summary>
         private class TextWriter
         {
 
-            private bool flag;
+            private bool toFile;
             private StreamWriter sw;
 
             public TextWriter()
             {
-                flag = false;
+                toFile = false;
             }
 
             public void Open(string path)
@@ -34,13 +34,13 @@ namespace sqlexp
                 {
                     // The second argument false overwrites an existing file instead of appending.
                     sw = new StreamWriter(path, false, Encoding.GetEncoding("Shift_Jis"));
-                    flag = true;
+                    toFile = true;
                 }
             }
 
             public void Close()
             {
-                if (flag)
+                if (toFile)
                 {
                     sw.Close();
                     sw.Dispose();
@@ -49,7 +49,7 @@ namespace sqlexp
 
             public void WriteLine(string s)
             {
-                if (flag)
+                if (toFile)
                 {
                     sw.WriteLine(s);
                 }
