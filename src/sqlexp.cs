@@ -303,9 +303,11 @@ namespace sqlexp
         }
 	
         //CSV項目変換 (引用符は二重にし、囲まない項目もカンマ・引用符・改行を含めば囲む)
+        private static readonly char[] CsvSpecialChars = { ',', '"', '\r', '\n' };
+
         private static string CsvField(string s, bool enclose)
         {
-            if (enclose || s.IndexOfAny(new char[] { ',', '"', '\r', '\n' }) >= 0)
+            if (enclose || s.IndexOfAny(CsvSpecialChars) >= 0)
             {
                 return "\"" + s.Replace("\"", "\"\"") + "\"";
             }
